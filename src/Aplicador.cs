@@ -88,7 +88,7 @@ namespace DrataVo
 				string s = linha.Trim();
 				if (s.Length == 0 || s.StartsWith("//")) continue;
 				int eq = s.LastIndexOf('=');
-				string caminho = eq >= 0 ? s.Substring(0, eq) : "";
+				string caminho = eq >= 0 ? s.Substring(0, eq).TrimEnd() : "";
 				string crc = (eq >= 0 ? s.Substring(eq + 1) : s).Trim();
 				if (crc.StartsWith("0x") || crc.StartsWith("0X")) crc = crc.Substring(2);
 				yield return new KeyValuePair<string, uint>(caminho, Convert.ToUInt32(crc, 16));

@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace DrataVo
+{
+	// A janela do patcher: status, barra de progresso, log, avisos do servidor
+	// e o botao Jogar. O trabalho roda numa thread; Log e Progresso voltam pra
+	// thread da janela.
+	public class Janela : Form
+	{
+		public int Codigo; // codigo de saida: 0 ou o da FalhaPatcher
+		private readonly Fluxo fluxo;
+		private readonly string exe;
+		private readonly string[] args;
+		private readonly Label status = new Label { Dock = DockStyle.Top, Height = 24, Text = "Conectando..." };
+		private readonly ProgressBar barra = new ProgressBar { Dock = DockStyle.Top, Maximum = 1000 };
+		private readonly LinkLabel avisos = new LinkLabel { Dock = DockStyle.Top, Height = 24, Visible = false };
+		private readonly TextBox log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+		private readonly Button jogar = new Button { Dock = DockStyle.Bottom, Height = 40, Text = "Jogar", Enabled = false };
+
+		public Janela(Fluxo fluxo, string exe, string[] args)
+		{
+			this.fluxo = fluxo;
+			this.exe = exe;
+			this.args = args;
+			Text = fluxo.Cfg.Title;
+			ClientSize = new Size(640, 420);
+			Controls.AddRange(new Control[] { log, avisos, barra, status, jogar });
+			fluxo.Log = s => NaJanela(() => log.AppendText(s + Environment.NewLine));
+			fluxo.Progresso = (p, s) => NaJanela(() =>
+			{
+				barra.Value = Math.Max(0, Math.Min(1000, (int)(p * 1000)));
+				status.Text = s;
+			});
+			avisos.LinkClicked += (o, e) =>
+			{
+				try { Process.Start(avisos.Text); }
+				catch (Exception ex) { fluxo.Log("não consegui abrir " + avisos.Text + ": " + ex.Message); }
+			};
+			jogar.Click += Jogar;
+			Shown += (o, e) => new Thread(Rodar) { IsBackground = true, Name = "dratavo" }.Start();
+		}
+
+		private void NaJanela(Action a)
+		{
+			if (InvokeRequired) BeginInvoke(a);
+			else a();
+		}
+
+		private void Rodar()
+		{
+			try
+			{
+				fluxo.Log("dratavo " + Programa.Versao + "; configuração " + fluxo.Cfg.Origem);
+				MainIni m = fluxo.CarregarMain();
+				if (m.Avisos.Length > 0) NaJanela(() => { avisos.Text = m.Avisos; avisos.Visible = true; });
+				if (Fluxo.AtualizarPatcher(fluxo.Fonte, m, exe, fluxo.Log) == Fluxo.Atualizacao.Atualizado)
+				{
+					// o exe novo recomeca com os mesmos argumentos
+					Process.Start(new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
+					NaJanela(Close);
+					return;
+				}
+				fluxo.InstalarBase(exe);
+				fluxo.Aplicar(m, exe);
+				NaJanela(() => jogar.Enabled = true);
+			}
+			catch (FalhaPatcher f) { Falhou(f.Codigo, f.Message); }
+			catch (Exception e) { Falhou(FalhaPatcher.Erro, e.Message); }
+		}
+
+		private void Falhou(int codigo, string msg)
+		{
+			Codigo = codigo;
+			fluxo.Log("ERRO: " + msg);
+			NaJanela(() =>
+			{
+				status.Text = "Erro: a atualização parou.";
+				MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			});
+		}
+
+		private void Jogar(object o, EventArgs e)
+		{
+			try
+			{
+				fluxo.Jogar();
+				Close();
+			}
+			catch (FalhaPatcher f) { Falhou(f.Codigo, f.Message); }
+			catch (Exception ex) { Falhou(FalhaPatcher.Erro, ex.Message); }
+		}
+	}
+}
