@@ -31,11 +31,12 @@ namespace DrataVo
 			ClientSize = new Size(640, 420);
 			Controls.AddRange(new Control[] { log, avisos, barra, status, jogar });
 			fluxo.Log = s => NaJanela(() => log.AppendText(s + Environment.NewLine));
-			fluxo.Progresso = (p, s) => NaJanela(() =>
+			// as threads do cliente base avisam a cada 64 KiB: so o ultimo aviso vai pra janela
+			fluxo.Progresso = (p, s) =>
 			{
-				barra.Value = Math.Max(0, Math.Min(1000, (int)(p * 1000)));
-				status.Text = s;
-			});
+				progresso = Tuple.Create(p, s);
+				if (Interlocked.Exchange(ref progressoPendente, 1) == 0) NaJanela(MostrarProgresso);
+			};
 			avisos.LinkClicked += (o, e) =>
 			{
 				try { Process.Start(avisos.Text); }
@@ -45,10 +46,22 @@ namespace DrataVo
 			Shown += (o, e) => new Thread(Rodar) { IsBackground = true, Name = "dratavo" }.Start();
 		}
 
+		private Tuple<double, string> progresso;
+		private int progressoPendente;
+
+		private void MostrarProgresso()
+		{
+			progressoPendente = 0;
+			Tuple<double, string> p = progresso;
+			barra.Value = Math.Max(0, Math.Min(1000, (int)(p.Item1 * 1000)));
+			status.Text = p.Item2;
+		}
+
+		// a janela fechada no meio do trabalho nao tem mais a quem mostrar
 		private void NaJanela(Action a)
 		{
-			if (InvokeRequired) BeginInvoke(a);
-			else a();
+			if (!InvokeRequired) a();
+			else try { BeginInvoke(a); } catch (InvalidOperationException) { }
 		}
 
 		private void Rodar()
