@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace DrataVo.Testes
 {
@@ -28,6 +32,42 @@ namespace DrataVo.Testes
 		{
 			if (ini != null) File.WriteAllText(Path.Combine(cliente, "dratavo.ini"), "[Config:Main]\n" + ini);
 			return new Fluxo(Config.Carregar(cliente), cliente, new Fonte(servidor));
+		}
+
+		// servidor HTTP estatico de uma pasta em 127.0.0.1, com Range 'bytes=N-'
+		public static string Http(string pasta)
+		{
+			var livre = new TcpListener(IPAddress.Loopback, 0);
+			livre.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/";
+			livre.Stop();
+			var h = new HttpListener();
+			h.Prefixes.Add(url);
+			h.Start();
+			new Thread(() =>
+			{
+				while (true)
+				{
+					HttpListenerContext c = h.GetContext();
+					string f = Path.Combine(pasta, Uri.UnescapeDataString(c.Request.Url.AbsolutePath).TrimStart('/'));
+					if (!File.Exists(f)) c.Response.StatusCode = 404;
+					else
+					{
+						byte[] b = File.ReadAllBytes(f);
+						string r = c.Request.Headers["Range"];
+						int de = r == null ? 0 : int.Parse(r.Substring(6).TrimEnd('-'));
+						if (r != null)
+						{
+							c.Response.StatusCode = 206;
+							c.Response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", de, b.Length - 1, b.Length));
+						}
+						c.Response.ContentLength64 = b.Length - de;
+						c.Response.OutputStream.Write(b, de, b.Length - de);
+					}
+					c.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+			return url;
 		}
 
 		public static byte[] Bytes(string s) { return Encoding.UTF8.GetBytes(s); }

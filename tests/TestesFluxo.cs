@@ -96,6 +96,24 @@ namespace DrataVo.Testes
 		}
 
 		[Fact]
+		public void Por_HTTP_le_o_main_ini_e_retoma_o_cliente_base_pelo_Range()
+		{
+			string cli = Pasta(), srv = Pasta();
+			byte[] grande = Enumerable.Range(0, 200000).Select(i => (byte)(i % 13)).ToArray();
+			string url = Http(srv);
+			Base(Directory.CreateDirectory(Path.Combine(srv, "base")).FullName, ("data/grande.bin", grande));
+			File.WriteAllText(Path.Combine(srv, "main.ini"), "[Main]\nVersao=3\n");
+			Directory.CreateDirectory(Path.Combine(cli, "data"));
+			File.WriteAllBytes(Path.Combine(cli, "data", "grande.bin.mzpart"), grande.Take(50000).ToArray());
+			Fluxo f = Fluxo(cli, url, "BaseURL=" + url + "base/\n");
+			Assert.Equal("3", f.CarregarMain().Versao);
+			Assert.Equal(1, f.InstalarBase());
+			Assert.Equal(grande, File.ReadAllBytes(Path.Combine(cli, "data", "grande.bin")));
+			File.Delete(Path.Combine(srv, "main.ini"));
+			Assert.Contains("HTTP 404", Assert.Throws<FalhaPatcher>(() => f.CarregarMain()).Message);
+		}
+
+		[Fact]
 		public void InstalarBase_recusa_SHA256_diferente_e_base_txt_que_quer_gravar_o_estado()
 		{
 			string cli = Pasta(), srv = Pasta();
