@@ -51,7 +51,7 @@ namespace DrataVo
 
 		private void MostrarProgresso()
 		{
-			progressoPendente = 0;
+			Interlocked.Exchange(ref progressoPendente, 0);
 			Tuple<double, string> p = progresso;
 			barra.Value = Math.Max(0, Math.Min(1000, (int)(p.Item1 * 1000)));
 			status.Text = p.Item2;
