@@ -82,13 +82,14 @@ namespace DrataVo
 				fluxo.Aplicar(m, exe);
 				NaJanela(() => jogar.Enabled = true);
 			}
-			catch (FalhaPatcher f) { Falhou(f.Codigo, f.Message); }
-			catch (Exception e) { Falhou(FalhaPatcher.Erro, e.Message); }
+			catch (Exception e) { Falhou(e); }
 		}
 
-		private void Falhou(int codigo, string msg)
+		// FalhaPatcher sai com o seu codigo; qualquer outra excecao, com Erro
+		private void Falhou(Exception e)
 		{
-			Codigo = codigo;
+			string msg = e.Message;
+			Codigo = (e as FalhaPatcher)?.Codigo ?? FalhaPatcher.Erro;
 			fluxo.Log("ERRO: " + msg);
 			NaJanela(() =>
 			{
@@ -104,8 +105,7 @@ namespace DrataVo
 				fluxo.Jogar();
 				Close();
 			}
-			catch (FalhaPatcher f) { Falhou(f.Codigo, f.Message); }
-			catch (Exception ex) { Falhou(FalhaPatcher.Erro, ex.Message); }
+			catch (Exception ex) { Falhou(ex); }
 		}
 	}
 }
