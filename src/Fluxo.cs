@@ -45,7 +45,7 @@ namespace DrataVo
             catch (IOException e)
             {
                 throw new FalhaPatcher(
-                    1,
+                    FalhaPatcher.Erro,
                     "não consegui ler o " + Cfg.RemoteConfigFile + " do servidor: " + e.Message);
             }
         }
@@ -67,7 +67,7 @@ namespace DrataVo
                       "dratavo.exe dentro da pasta dele e abra de novo. A página Download do site " +
                       "do ValmenexRO tem os passos.";
                 throw new FalhaPatcher(
-                    3,
+                    FalhaPatcher.ClienteRecusado,
                     "Esta pasta não é o cliente kRO 2026-02-19 oficial (" + Pasta + "):\r\n - " +
                     string.Join("\r\n - ", erros) + "\r\n\r\n" + prosa);
             }
@@ -90,7 +90,7 @@ namespace DrataVo
             catch (IOException e)
             {
                 throw new FalhaPatcher(
-                    1, "não consegui ler o base.txt da BaseURL (" + fonte.Base + "): " + e.Message);
+                    FalhaPatcher.Erro, "não consegui ler o base.txt da BaseURL (" + fonte.Base + "): " + e.Message);
             }
             return InstaladorBase.Conferir(itens, Pasta);
         }
@@ -125,7 +125,7 @@ namespace DrataVo
                     Progresso(tot > 0 ? Math.Min(1.0, feito / (double)tot) : 0,
                         string.Format("Baixando o cliente base: {0:0} de {1:0} MB ({2} de {3} arquivos)",
                             feito / 1048576.0, tot / 1048576.0, arq, totArq));
-                }, poupar, 4);
+                }, poupar, InstaladorBase.Paralelo);
             Log(string.Format("cliente base: {0} arquivo(s) baixados ({1:0.0} MB)",
                 baixados, bytes / 1048576.0));
             return baixados;
@@ -150,7 +150,7 @@ namespace DrataVo
             if (!m.Allow)
             {
                 throw new FalhaPatcher(
-                    4,
+                    FalhaPatcher.ServidorRecusou,
                     "o servidor não está aceitando atualizações agora" +
                     (m.PolicyMsg.Length > 0 ? ": " + m.PolicyMsg : ""));
             }
@@ -177,7 +177,7 @@ namespace DrataVo
                 string soma;
                 if (!somas.TryGetValue(nome, out soma))
                 {
-                    throw new FalhaPatcher(4, nome + ": sem SHA256 no " + m.SumsList);
+                    throw new FalhaPatcher(FalhaPatcher.ServidorRecusou, nome + ": sem SHA256 no " + m.SumsList);
                 }
                 int k = i;
                 byte[] thor = fonteLotes.Baixar(nome, delegate(long lido, long total)
@@ -188,7 +188,7 @@ namespace DrataVo
                 string conferido = Zlib.Sha256(thor);
                 if (conferido != soma)
                 {
-                    throw new FalhaPatcher(4, nome + ": SHA256 " + conferido +
+                    throw new FalhaPatcher(FalhaPatcher.ServidorRecusou, nome + ": SHA256 " + conferido +
                         " diferente do " + m.SumsList + " (" + soma + "); download corrompido?");
                 }
                 Progresso((i + 0.9) / pendentes.Count, "Aplicando " + rotulo);
@@ -199,7 +199,7 @@ namespace DrataVo
                     if (ClienteKro2026.Protegido(alvo))
                     {
                         throw new FalhaPatcher(
-                            4, nome + ": o patch quer mexer no " + alvo + " da Gravity; recusado");
+                            FalhaPatcher.ServidorRecusou, nome + ": o patch quer mexer no " + alvo + " da Gravity; recusado");
                     }
                 }
                 else
@@ -211,7 +211,7 @@ namespace DrataVo
                             ent.Nome.ToLowerInvariant() == proprio)
                         {
                             throw new FalhaPatcher(
-                                4, nome + ": o patch quer gravar " + ent.Nome + "; recusado");
+                                FalhaPatcher.ServidorRecusou, nome + ": o patch quer gravar " + ent.Nome + "; recusado");
                         }
                     }
                 }
@@ -260,18 +260,18 @@ namespace DrataVo
                 if (arq.Entradas.Count != 1 || arq.Entradas[0].Remover)
                 {
                     throw new FalhaPatcher(
-                        4, m.PatcherPath + ": o .thor do patcher precisa ter um arquivo so");
+                        FalhaPatcher.ServidorRecusou, m.PatcherPath + ": o .thor do patcher precisa ter um arquivo so");
                 }
                 binario = arq.Entradas[0].Dados();
             }
             if (Zlib.Sha256(binario) != m.PatcherSum)
             {
                 throw new FalhaPatcher(
-                    4, m.PatcherPath + ": SHA256 do patcher novo nao e o PatcherSum do main.ini");
+                    FalhaPatcher.ServidorRecusou, m.PatcherPath + ": SHA256 do patcher novo nao e o PatcherSum do main.ini");
             }
             if (binario.Length < 2 || binario[0] != 'M' || binario[1] != 'Z')
             {
-                throw new FalhaPatcher(4, m.PatcherPath + ": nao e um exe");
+                throw new FalhaPatcher(FalhaPatcher.ServidorRecusou, m.PatcherPath + ": nao e um exe");
             }
             string viva = exe;
             string antigo = exe + ".old";
@@ -324,7 +324,7 @@ namespace DrataVo
             string exe = Path.Combine(Pasta, Cfg.ClientEXE);
             if (!File.Exists(exe))
             {
-                throw new FalhaPatcher(1, "não achei " + Cfg.ClientEXE + " na pasta do cliente");
+                throw new FalhaPatcher(FalhaPatcher.Erro, "não achei " + Cfg.ClientEXE + " na pasta do cliente");
             }
             ProcessStartInfo ps = new ProcessStartInfo(exe, Cfg.ClientParameter ?? "");
             ps.WorkingDirectory = Pasta;

@@ -100,7 +100,7 @@ namespace DrataVo
 			// do espaco livre, para apontar a causa certa quando forem as duas coisas.
 			foreach (ItemBase it in sit.Pendentes)
 				if (proibidos.Any(p => string.Equals(p, it.Caminho.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase)))
-					throw new FalhaPatcher(4, "base.txt: o cliente base quer gravar " + it.Caminho + "; recusado");
+					throw new FalhaPatcher(FalhaPatcher.ServidorRecusou, "base.txt: o cliente base quer gravar " + it.Caminho + "; recusado");
 			// Espaco livre: acabar no meio seria o pior desfecho. -1 = desconhecido:
 			// arrisca e confia no erro de IO.
 			Directory.CreateDirectory(pasta);
@@ -111,7 +111,7 @@ namespace DrataVo
 			catch (IOException) { }
 			long necessario = sit.BytesFaltando - sit.BytesJaBaixados + Margem;
 			if (livre >= 0 && livre < necessario)
-				throw new FalhaPatcher(1, string.Format("faltam {0:0.0} GB livres em {1} para o cliente base ", (necessario - livre) / 1073741824.0, disco)
+				throw new FalhaPatcher(FalhaPatcher.Erro, string.Format("faltam {0:0.0} GB livres em {1} para o cliente base ", (necessario - livre) / 1073741824.0, disco)
 					+ string.Format("({0:0.0} GB a baixar, {1:0.0} GB livres)", sit.BytesFaltando / 1073741824.0, livre / 1073741824.0));
 			var fila = new Queue<ItemBase>(sit.Pendentes.OrderByDescending(x => x.Tamanho)); // os maiores primeiro
 			long feitos = 0, total = sit.BytesFaltando;
