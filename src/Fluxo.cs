@@ -59,13 +59,7 @@ namespace DrataVo
                 string prosa = TemBase
                     ? "Kit de desenvolvedor: o cliente base baixado não bate com o esperado. " +
                       "Apague o(s) arquivo(s) acima e abra o dratavo de novo: ele baixa o que falta."
-                    : "O dratavo aplica o ValmenexRO por cima do cliente kRO oficial de 2026-02-19, " +
-                      "que você precisa ter: o ValmenexRO não distribui arquivos da Gravity. É o pacote " +
-                      "completo do cliente coreano dessa data (a pasta \"Feb-Client-CLEAN\", com " +
-                      "data.grf, new.grf e Ragexe-2026-02-19_unpacked.exe). O cliente que o instalador " +
-                      "do kRO baixa hoje é de outra data e não serve. Instale esse pacote, coloque o " +
-                      "dratavo.exe dentro da pasta dele e abra de novo. A página Download do site " +
-                      "do ValmenexRO tem os passos.";
+                    : ClienteKro2026.OndeBaixar;
                 throw new FalhaPatcher(
                     FalhaPatcher.ClienteRecusado,
                     "Esta pasta não é o cliente kRO 2026-02-19 oficial (" + Pasta + "):\r\n - " +
