@@ -20,15 +20,15 @@ namespace DrataVo
 			byte[] integridade = null;
 			if (t.ParaGrf)
 			{
-				string vanilla = string.IsNullOrEmpty(t.Alvo) ? grfPadrao : t.Alvo;
+				string grf = string.IsNullOrEmpty(t.Alvo) ? grfPadrao : t.Alvo;
 				// Patch para GRF sem GRF alvo e sem GRF padrao: recusa, nao adivinha.
-				if (string.IsNullOrEmpty(vanilla))
+				if (string.IsNullOrEmpty(grf))
 				{
 					throw new InvalidDataException("patch para GRF sem GRF alvo e sem GRF padrao");
 				}
 				// o GRF tem de ficar dentro da pasta do cliente
-				string vpath = Nomes.CaminhoSeguro(pasta, vanilla);
-				List<ItemGrf> itens = File.Exists(vpath) ? Grf.Ler(vpath) : new List<ItemGrf>();
+				string gpath = Nomes.CaminhoSeguro(pasta, grf);
+				List<ItemGrf> itens = File.Exists(gpath) ? Grf.Ler(gpath) : new List<ItemGrf>();
 				var pos = new Dictionary<string, int>(StringComparer.Ordinal);
 				for (int i = 0; i < itens.Count; i++) pos[Nomes.Chave(itens[i].Nome)] = i;
 				foreach (EntradaThor e in t.Entradas)
@@ -39,23 +39,23 @@ namespace DrataVo
 						continue;
 					}
 					Nomes.CaminhoSeguro(pasta, e.Nome); // nome com '..' nao entra no GRF
-					string kchave = Nomes.Chave(e.NomeBytes);
-					bool existe = pos.TryGetValue(kchave, out var ip);
+					string chave = Nomes.Chave(e.NomeBytes);
+					bool existe = pos.TryGetValue(chave, out var ip);
 					if (e.Remover)
 					{
-						if (existe) { itens[ip] = null; pos.Remove(kchave); }
-						feitos.Add("remove " + vanilla + ":" + e.Nome);
+						if (existe) { itens[ip] = null; pos.Remove(chave); }
+						feitos.Add("remove " + grf + ":" + e.Nome);
 						continue;
 					}
 					e.Dados(); // materializa o conteudo antes de regravar o GRF
 					var item = new ItemGrf { Nome = e.NomeBytes, Tamanho = e.Tamanho, TamanhoComp = e.TamanhoComp, Buffer = e.Fonte, Offset = e.Offset };
-					if (!existe) { pos[kchave] = itens.Count; itens.Add(item); } else itens[ip] = item;
-					feitos.Add("grf " + vanilla + ":" + e.Nome);
+					if (!existe) { pos[chave] = itens.Count; itens.Add(item); } else itens[ip] = item;
+					feitos.Add("grf " + grf + ":" + e.Nome);
 				}
 				itens = itens.Where(x => x != null).ToList();
-				Grf.Escrever(vpath, itens);
-				if (log != null) log(string.Format("{0} entradas em {1}", feitos.Count, vanilla));
-				if (integridade != null) ConferirIntegridadeGrf(integridade, vpath);
+				Grf.Escrever(gpath, itens);
+				if (log != null) log(string.Format("{0} entradas em {1}", feitos.Count, grf));
+				if (integridade != null) ConferirIntegridadeGrf(integridade, gpath);
 				return feitos;
 			}
 			// o destino de cada entrada passa pela protecao de caminho: nada sai da pasta

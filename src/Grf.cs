@@ -65,14 +65,14 @@ namespace DrataVo
                 if (f.Read(tab, 0, 8) != 8)
                     throw new InvalidDataException(path + ": tabela fora do arquivo");
                 // tamanho comprimido e tamanho real da tabela de arquivos
-                int fileCount = BitConverter.ToInt32(tab, 0);
-                int comp = BitConverter.ToInt32(tab, 4);
-                if (fileCount < 0 || comp < 0 || f.Position + fileCount > f.Length)
+                int tamComp = BitConverter.ToInt32(tab, 0);
+                int tamTabela = BitConverter.ToInt32(tab, 4);
+                if (tamComp < 0 || tamTabela < 0 || f.Position + tamComp > f.Length)
                     throw new InvalidDataException(path + ": tabela fora do arquivo");
-                byte[] blob = new byte[fileCount];
-                if (f.Read(blob, 0, fileCount) != fileCount)
+                byte[] blob = new byte[tamComp];
+                if (f.Read(blob, 0, tamComp) != tamComp)
                     throw new InvalidDataException(path + ": tabela truncada");
-                byte[] tabela = Zlib.Descomprimir(blob, 0, fileCount, comp);
+                byte[] tabela = Zlib.Descomprimir(blob, 0, tamComp, tamTabela);
                 List<ItemGrf> lista = new List<ItemGrf>();
                 int o = 0;
                 while (o < tabela.Length)

@@ -124,7 +124,7 @@ namespace DrataVo
 				long d = Interlocked.Add(ref feitos, n);
 				progresso?.Invoke(d, total, Volatile.Read(ref arquivos), totalArquivos);
 			};
-			var T = new List<Thread>();
+			var threads = new List<Thread>();
 			for (int i = 0; i < Math.Max(1, Math.Min(paralelo, totalArquivos)); i++)
 			{
 				Thread t = new Thread(() =>
@@ -152,10 +152,10 @@ namespace DrataVo
 						}
 					}
 				}) { IsBackground = true, Name = "base-" + i };
-				T.Add(t);
+				threads.Add(t);
 				t.Start();
 			}
-			foreach (Thread t in T) t.Join();
+			foreach (Thread t in threads) t.Join();
 			if (erro != null)
 			{
 				if (erro is FalhaPatcher || erro is IOException || erro is InvalidDataException || erro is UnauthorizedAccessException)
