@@ -112,7 +112,6 @@ namespace DrataVo
                 "dratavo.ini",
                 Cfg.StatusFile,
             };
-            long bytes = s.BytesFaltando;
             int baixados = InstaladorBase.Instalar(new Fonte(BaseURL), s, Pasta, Log,
                 delegate(long feito, long tot, int arq, int totArq)
                 {
@@ -121,7 +120,7 @@ namespace DrataVo
                             feito / 1048576.0, tot / 1048576.0, arq, totArq));
                 }, poupar, InstaladorBase.Paralelo);
             Log(string.Format("cliente base: {0} arquivo(s) baixados ({1:0.0} MB)",
-                baixados, bytes / 1048576.0));
+                baixados, s.BytesFaltando / 1048576.0));
             return baixados;
         }
 
@@ -133,8 +132,7 @@ namespace DrataVo
             {
                 return Fonte;
             }
-            string endereco = new Uri(new Uri(Fonte.Base), m.FileUrl).ToString();
-            return new Fonte(endereco);
+            return new Fonte(new Uri(new Uri(Fonte.Base), m.FileUrl).ToString());
         }
 
         /// <summary>Aplica tudo que falta. Devolve quantos patches foram aplicados.</summary>
@@ -153,8 +151,8 @@ namespace DrataVo
             Estado estado = Estado.Ler(ArquivoEstado);
             List<KeyValuePair<int, string>> pendentes =
                 patchList.Where(x => x.Key > estado.UltimoIndice).ToList();
-            Log((string.Format("servidor: versao {0}, {1} patches na lista; ultimo aplicado aqui: {2}",
-                m.Versao.Length > 0 ? m.Versao : "?", patchList.Count, estado.UltimoIndice)));
+            Log(string.Format("servidor: versao {0}, {1} patches na lista; ultimo aplicado aqui: {2}",
+                m.Versao.Length > 0 ? m.Versao : "?", patchList.Count, estado.UltimoIndice));
             if (pendentes.Count == 0)
             {
                 Log("nada a fazer: o cliente ja esta atualizado");
@@ -246,11 +244,10 @@ namespace DrataVo
             log("patcher novo no servidor (" +
                 (m.PatcherVersion.Length > 0 ? m.PatcherVersion : m.PatcherSum.Substring(0, 12)) +
                 "); baixando " + m.PatcherPath);
-            byte[] vindo = fonte.Baixar(m.PatcherPath);
-            byte[] binario = vindo;
+            byte[] binario = fonte.Baixar(m.PatcherPath);
             if (m.PatcherPath.EndsWith(".thor", StringComparison.OrdinalIgnoreCase))
             {
-                ArquivoThor arq = ArquivoThor.Ler(vindo);
+                ArquivoThor arq = ArquivoThor.Ler(binario);
                 if (arq.Entradas.Count != 1 || arq.Entradas[0].Remover)
                 {
                     throw new FalhaPatcher(
@@ -267,7 +264,6 @@ namespace DrataVo
             {
                 throw new FalhaPatcher(FalhaPatcher.ServidorRecusou, m.PatcherPath + ": nao e um exe");
             }
-            string viva = exe;
             string antigo = exe + ".old";
             string novo = exe + ".new";
             File.WriteAllBytes(novo, binario);
@@ -275,17 +271,17 @@ namespace DrataVo
             {
                 File.Delete(antigo);
             }
-            File.Move(viva, antigo); // o .exe rodando pode ser renomeado, nao apagado
+            File.Move(exe, antigo); // o .exe rodando pode ser renomeado, nao apagado
             try
             {
-                File.Move(novo, viva);
+                File.Move(novo, exe);
             }
             catch
             {
-                File.Move(antigo, viva); // devolve o exe anterior
+                File.Move(antigo, exe); // devolve o exe anterior
                 throw;
             }
-            log("patcher atualizado: " + viva + " (o anterior ficou em " +
+            log("patcher atualizado: " + exe + " (o anterior ficou em " +
                 Path.GetFileName(antigo) + ", apagado na proxima execucao)");
             return Atualizacao.Atualizado;
         }

@@ -34,7 +34,7 @@ namespace DrataVo
         {
             if (nome == null || !NomeOk.IsMatch(nome) || nome.Contains(".."))
             {
-                throw new System.IO.InvalidDataException("nome de arquivo recusado: " + nome);
+                throw new InvalidDataException("nome de arquivo recusado: " + nome);
             }
             return nome;
         }
@@ -47,7 +47,7 @@ namespace DrataVo
             if (string.IsNullOrEmpty(caminho) || caminho.Length > 1024 ||
                 caminho.IndexOf(':') >= 0 || caminho.Any(ch => ch < 0x20))
             {
-                throw new System.IO.InvalidDataException("caminho recusado: " + caminho);
+                throw new InvalidDataException("caminho recusado: " + caminho);
             }
             string[] pedacos = caminho.Replace('\\', '/').Split('/');
             foreach (string p in pedacos)
@@ -55,7 +55,7 @@ namespace DrataVo
                 if (p.Length == 0 || p == "." || p == ".." || p.Length > 255 ||
                     p.EndsWith(" ") || p.EndsWith("."))
                 {
-                    throw new System.IO.InvalidDataException("caminho recusado: " + caminho);
+                    throw new InvalidDataException("caminho recusado: " + caminho);
                 }
             }
             return string.Join("/", pedacos);

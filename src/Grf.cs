@@ -29,7 +29,7 @@ namespace DrataVo
             {
                 int n = f.Read(c, pos, c.Length - pos);
                 if (n == 0)
-                    throw new System.IO.InvalidDataException("GRF truncado");
+                    throw new InvalidDataException("GRF truncado");
                 pos += n;
             }
             return c;

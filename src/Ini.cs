@@ -58,7 +58,7 @@ namespace DrataVo
 		}
 		public static Config Carregar(string pastaExe)
 		{
-			Ini ini = Ini.Ler(Embutida(), null);
+			Ini ini = Ini.Ler(Embutida());
 			Config c = new Config();
 			string sobre = Path.Combine(pastaExe, "dratavo.ini");
 			if (File.Exists(sobre)) { Ini.Ler(File.ReadAllText(sobre, Encoding.UTF8), ini); c.Origem = "embutida + " + sobre; }

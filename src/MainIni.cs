@@ -16,7 +16,7 @@ namespace DrataVo
 
 		public static MainIni Ler(string texto)
 		{
-			Ini ini = Ini.Ler(texto, null);
+			Ini ini = Ini.Ler(texto);
 			string allow = ini.Valor("Main", "allow", "1").ToLowerInvariant();
 			return new MainIni
 			{
