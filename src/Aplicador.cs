@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using System.Linq;
-using System.Text;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 
 namespace DrataVo
 {

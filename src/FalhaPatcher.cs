@@ -1,7 +1,4 @@
 using System;
-using System.Windows.Forms;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 
 namespace DrataVo
 {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Windows.Forms;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 
 namespace DrataVo
 {

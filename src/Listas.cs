@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 
 namespace DrataVo
 {
